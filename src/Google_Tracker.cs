@@ -138,7 +138,7 @@ namespace HC_Google
                     next.Key,
                     HttpUtility.UrlEncode(next.Value)
                 )
-            ).TrimEnd('&');
+            ).TrimStart('&');
         }
 
         private bool PostData(Dictionary<string, string> values, Action<Exception> faultAction = null)
