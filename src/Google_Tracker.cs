@@ -86,9 +86,9 @@ namespace HC_Google
         {
             var values = BaseValues;
             values.Add("t", "social");
-            values.Add("dh", action);
-            values.Add("dp", network);
-            values.Add("dt", target);
+            values.Add("sa", action);
+            values.Add("sn", network);
+            values.Add("st", target);
             PostData(values, faultAction);
         }
 
@@ -96,8 +96,8 @@ namespace HC_Google
         {
             var values = BaseValues;
             values.Add("t", "exception");
-            values.Add("dh", description);
-            values.Add("dp", fatal ? "1" : "0");
+            values.Add("exd", description);
+            values.Add("exf", fatal ? "1" : "0");
             PostData(values, faultAction);
         }
 
@@ -150,6 +150,7 @@ namespace HC_Google
                 using (var client = new WebClient())
                 {
                     client.Headers[HttpRequestHeader.UserAgent] = UserAgent;
+                    client.UploadStringCompleted += (sender, e) => { if (e.Error != null) faultAction?.Invoke(e.Error); };
                     client.UploadStringAsync(
                         new Uri(googleURL),
                         "POST",

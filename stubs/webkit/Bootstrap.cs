@@ -7,8 +7,6 @@ using HarmonyLib;
 
 public static class Bootstrap
 {
-    private const string Supplies = "/sys/class/power_supply";
-
     public static object CreateInstance()
     {
         var forms = typeof(Form).Assembly;
@@ -18,7 +16,7 @@ public static class Bootstrap
 
     private static bool ReadPowerStatus(ref PowerStatus __result)
     {
-        var battery = (Directory.Exists(Supplies) ? Directory.GetDirectories(Supplies) : new string[0]).FirstOrDefault(d => File.ReadAllText(d + "/type").Trim() == "Battery");
+        var battery = Directory.GetDirectories("/sys/class/power_supply").FirstOrDefault(d => File.ReadAllText(d + "/type").Trim() == "Battery");
         var percent = battery == null ? 1f : int.Parse(File.ReadAllText(battery + "/capacity")) / 100f;
         var status = battery == null ? BatteryChargeStatus.NoSystemBattery : percent > 0.66f ? BatteryChargeStatus.High : percent < 0.33f ? BatteryChargeStatus.Low : 0;
         __result = (PowerStatus)Activator.CreateInstance(typeof(PowerStatus), AccessTools.all, null, new object[] { status, -1, percent, -1, PowerLineStatus.Unknown }, null);

@@ -1,4 +1,4 @@
-// Stand-in for the browser engine behind Mono's WebBrowser control: keeps the page as text and runs its scripts with Jint.
+// Stand-in for the browser engine behind Mono's WebBrowser control: a page of text whose scripts Jint runs.
 using System;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Activation;
