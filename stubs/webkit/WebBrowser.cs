@@ -26,7 +26,7 @@ namespace Mono.WebKit
 
     public class Engine : RealProxy, IRemotingTypeInfo
     {
-        public const string UserAgent = "Mozilla/5.0 (X11; Linux) Mono.WebKit stand-in";
+        private const string UserAgent = "Mozilla/5.0 (X11; Linux) Mono.WebKit stand-in";
         private StringBuilder page = new StringBuilder();
         private Jint.Engine script = new Jint.Engine();
         private LoadFinishedEventHandler loadFinished;
