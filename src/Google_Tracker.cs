@@ -144,7 +144,6 @@ namespace HC_Google
         private bool PostData(Dictionary<string, string> values, Action<Exception> faultAction = null)
         {
             string dataString = GetDataString(values);
-            #region *** UPLOAD 2
             try
             {
                 using (var client = new WebClient())
@@ -163,7 +162,6 @@ namespace HC_Google
                 faultAction?.Invoke(e);
             }
             return true;
-            #endregion
         }
 
         private bool PostData2(Dictionary<string, string> values, Action<Exception> faultAction = null)
