@@ -122,9 +122,7 @@ namespace HC_Google
             {
                 Rectangle screenResolution = Screen.AllScreens.Select(s => s.Bounds).OrderBy(b => b.Width).Last();
 
-                Dictionary<string, string> values = new Dictionary<string, string>() { { "v", googleVersion }, { "tid", googleTrackingID }, { "cid", googleClientID }, { "ul", CultureInfo.CurrentUICulture.Name }, { "sr", screenResolution.Width.ToString() + "x" + screenResolution.Height.ToString() } };
-
-                return values;
+                return new Dictionary<string, string>() { { "v", googleVersion }, { "tid", googleTrackingID }, { "cid", googleClientID }, { "ul", CultureInfo.CurrentUICulture.Name }, { "sr", screenResolution.Width.ToString() + "x" + screenResolution.Height.ToString() } };
             }
         }
 
