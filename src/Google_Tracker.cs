@@ -29,8 +29,7 @@ namespace HC_Google
             wb.Document.Write(s);
             wb.Document.InvokeScript("getUserAgent");
             string result = wb.DocumentText.Substring(s.Length);
-            if (SystemInformation.PowerStatus.BatteryChargeStatus == BatteryChargeStatus.NoSystemBattery) ;
-            else result = result.Replace("Windows NT", "Windows Phone");
+            if (SystemInformation.PowerStatus.BatteryChargeStatus != BatteryChargeStatus.NoSystemBattery) result = result.Replace("Windows NT", "Windows Phone");
             UserAgent = result;
         }
 
