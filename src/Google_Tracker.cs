@@ -24,11 +24,11 @@ namespace HC_Google
             googleTrackingID = trackingID;
             googleClientID = clientID;
 
-            string s = "<script type='text/javascript'>function getUserAgent(){document.write(navigator.userAgent)}</script>";
+            string script = "<script type='text/javascript'>function getUserAgent(){document.write(navigator.userAgent)}</script>";
             WebBrowser wb = new WebBrowser() { Url = new Uri("about:blank") };
-            wb.Document.Write(s);
+            wb.Document.Write(script);
             wb.Document.InvokeScript("getUserAgent");
-            string result = wb.DocumentText.Substring(s.Length);
+            string result = wb.DocumentText.Substring(script.Length);
             if (SystemInformation.PowerStatus.BatteryChargeStatus != BatteryChargeStatus.NoSystemBattery) result = result.Replace("Windows NT", "Windows Phone");
             UserAgent = result;
         }
