@@ -161,7 +161,7 @@ namespace HC_Google
             return true;
         }
 
-        private bool PostData2(Dictionary<string, string> values, Action<Exception> faultAction = null)
+        private bool PostDataSync(Dictionary<string, string> values, Action<Exception> faultAction = null)
         {
             var request = (HttpWebRequest)WebRequest.Create(googleURL);
             request.Method = "POST";
